@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Uplauncher
+{
+    public partial class App
+    {
+    }
+}
