@@ -177,6 +177,24 @@ namespace Uplauncher
 
         private void BtnMus_Click(object sender, RoutedEventArgs e)
         {
+            if (m_soundProxy.Started)
+            {
+                m_soundProxy.Stop();
+                if (m_regProcess != null && !m_regProcess.HasExited)
+                {
+                    m_regProcess.Kill();
+                }
+                return;
+            }
+
+            if (!File.Exists("app\\reg\\Reg.exe"))
+            {
+                MessageBox.Show("Reg.exe", "Contacter un administrateur ou retélécharger le client du jeu", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+
+            m_soundProxy.Start();
+            m_regProcess = System.Diagnostics.Process.Start("app\\reg\\Reg.exe", "--reg-engine-port=" + m_soundProxy.RegPort);
         }
 
         private void BtnDiscord_Click(object sender, RoutedEventArgs e)
