@@ -111,16 +111,18 @@ namespace Uplauncher
         private void UpdateProgressChange(object sender, DownloadProgressChangedEventArgs e)
         {
             pbar.Value = e.ProgressPercentage;
-            if (pbar.Value == 100)
-            {
-                MyExtract();
-            }
         }
 
         private void UpdateDone(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
             // Après le téléchargement, activer le bouton de démarrage.
             btnJouer.IsEnabled = true;
+            if (e.Error != null || e.Cancelled)
+            {
+                lblDow.Content = "La mise à jour a échoué !";
+                return;
+            }
+            MyExtract();
             lblDow.Content = "La version du jeu est à jour !";
 
             try
