@@ -41,12 +41,23 @@ namespace Uplauncher
         private bool VerifyVersion()
         {
             string pathversion = Directory.GetCurrentDirectory() + @"\app\updater.version";
-            StreamReader sr = new StreamReader(pathversion);
+            var MyFileVersion = string.Empty;
+            if (File.Exists(pathversion))
+            {
+                StreamReader sr = new StreamReader(pathversion);
+                MyFileVersion = sr.ReadToEnd();
+                sr.Close();
+            }
 
-            var MyFileVersion = sr.ReadToEnd();
-            versionActual = ReadRemoteTextFile(@"https://updates.example/launcher/client/updater.version");
-
-            sr.Close();
+            try
+            {
+                versionActual = ReadRemoteTextFile(@"https://updates.example/launcher/client/updater.version");
+            }
+            catch (Exception ex) when (ex is WebException || ex is IOException)
+            {
+                // Pas de réseau : lancer le téléchargement, qui dira son échec.
+                return false;
+            }
             return versionActual == MyFileVersion;
         }
 
