@@ -66,16 +66,17 @@ namespace Uplauncher
             Uri ddl = new Uri(Url);
             WebRequest request = WebRequest.Create(ddl);
 
-            WebResponse response = request.GetResponse();
-            Stream Datastream = response.GetResponseStream();
+            using (WebResponse response = request.GetResponse())
+            using (Stream Datastream = response.GetResponseStream())
+            {
+                StreamReader reader = new StreamReader(Datastream);
+                string result = reader.ReadToEnd();
 
-            StreamReader reader = new StreamReader(Datastream);
-            string result = reader.ReadToEnd();
+                reader.Close();
+                Datastream.Close();
 
-            reader.Close();
-            Datastream.Close();
-
-            return result;
+                return result;
+            }
         }
 
         private void Download(string Url, string DownloadTo)
