@@ -82,10 +82,8 @@ namespace Uplauncher
         private void Download(string Url, string DownloadTo)
         {
             WebClient client = new WebClient();
-            client.DownloadProgressChanged += new DownloadProgressChangedEventHandler
-            (UpdateProgressChange);
-            client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler
-            (UpdateDone);
+            client.DownloadProgressChanged += UpdateProgressChange;
+            client.DownloadFileCompleted += UpdateDone;
             client.DownloadFileAsync(new Uri(Url), DownloadTo);
             client.Dispose();
         }
