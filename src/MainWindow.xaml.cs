@@ -177,9 +177,7 @@ namespace Uplauncher
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo("app\\Dofus.exe", arguments)
             };
-            if (proc.Start())
-            {
-            }
+            proc.Start();
         }
 
         private void btnMini_Click(object sender, RoutedEventArgs e)
