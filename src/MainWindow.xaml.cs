@@ -63,8 +63,7 @@ namespace Uplauncher
 
         private string ReadRemoteTextFile(string Url)
         {
-            Uri ddl = new Uri(Url);
-            WebRequest request = WebRequest.Create(ddl);
+            WebRequest request = WebRequest.Create(new Uri(Url));
 
             using (WebResponse response = request.GetResponse())
             using (Stream Datastream = response.GetResponseStream())
