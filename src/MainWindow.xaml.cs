@@ -72,7 +72,6 @@ namespace Uplauncher
                 string result = reader.ReadToEnd();
 
                 reader.Close();
-                Datastream.Close();
 
                 return result;
             }
